@@ -4,7 +4,7 @@ using EDISDataDefinitions;
 
 namespace EDISCardReaders
 {
-    class EDISCardReaderDunsel : IEDISCardReader
+    class EDISCardReaderDunsel : IEDISCardReader, IEDISCardReaderPrinter, IEDISCardReaderMagneticStripe
     {
         public Boolean adminMode
         {

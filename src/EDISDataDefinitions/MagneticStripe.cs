@@ -1,0 +1,8 @@
+namespace EDISDataDefinitions
+{
+    public class MagneticStripe
+    {
+        public int TrackNumber { get; set; }
+        public string TrackData { get; set; }
+    }
+}
