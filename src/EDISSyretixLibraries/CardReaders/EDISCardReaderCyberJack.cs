@@ -75,6 +75,7 @@ namespace EDISCardReaders
 
 		public void ClearAllData()
 		{
+			ClearAllLastRead();
 			_clientCertificationsFile.Erase();
 			_clientDemographicsFile.Erase();
 			_clientImmunizationsFile.Erase();
