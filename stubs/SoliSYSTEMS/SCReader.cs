@@ -146,7 +146,7 @@ namespace SoliSYSTEMS.SCReader
             // the console keeps what was printed; the reader's own idle screen is not simulated
         }
 
-        /// <summary>Shows the prompt and reads one key: a digit, newline for ENTER, 'c' for CLEAR, 'x' or the end of input for CANCEL.</summary>
+        /// <summary>Shows the prompt and reads one key: a digit, Enter for ENTER, 'c' for CLEAR, 'x' or the end of input for CANCEL.</summary>
         public KeyPad GetKey(CTApi_CardTerminal terminal, string prompt, uint timeoutMs)
         {
             WriteDisplay(terminal, prompt);
@@ -157,7 +157,7 @@ namespace SoliSYSTEMS.SCReader
                 {
                     return KeyPad.PCSC_KEYPAD_CANCEL;
                 }
-                if (typed == '\n')
+                if (typed == '\n' || typed == '\r')   // Enter: a newline when piped, a carriage return at a terminal
                 {
                     return KeyPad.PCSC_KEYPAD_ENTER;
                 }
