@@ -40,7 +40,7 @@ namespace SoliSYSTEMS.WICReader.WICFiles
         {
             foreach (WicRecord part in Parts)
             {
-                _reader.Store(part._key, part._fields);
+                part.UpdateOwnFields();
             }
         }
 
@@ -62,7 +62,7 @@ namespace SoliSYSTEMS.WICReader.WICFiles
 
         internal T Get<T>(T blank, [CallerMemberName] string name = null)
         {
-            return _fields.TryGetValue(name, out object value) ? (T)value : blank;
+            return Field(_fields, name, blank);
         }
 
         internal void Set(object value, [CallerMemberName] string name = null)
@@ -82,7 +82,12 @@ namespace SoliSYSTEMS.WICReader.WICFiles
 
         protected T OnCard<T>(T blank, string name)
         {
-            return _reader.Load(_key).TryGetValue(name, out object value) ? (T)value : blank;
+            return Field(_reader.Load(_key), name, blank);
+        }
+
+        private static T Field<T>(Dictionary<string, object> fields, string name, T blank)
+        {
+            return fields.TryGetValue(name, out object value) ? (T)value : blank;
         }
 
         protected void UpdateOwnFields()
