@@ -31,7 +31,7 @@ namespace EDISCardReadersExample
             List<BenefitsData> benefits = _reader.ReadBenefits();
             Report("Benefits", benefits == null ? null : string.Join("; ", benefits.Where(b => b.StartDate != "01/01/2000")
                 .Select(b => string.Format("{0}-{1}: {2}", b.StartDate, b.EndDate,
-                    string.Join(", ", b.ItemCode.Zip(b.AvailableUnits, (code, units) => code + " x " + units))))));
+                    string.Join(", ", b.ItemCode.Zip(b.AvailableUnits).Where(item => item.First != "").Select(item => item.First + " x " + item.Second))))));
 
             _reader.SetCardState(new CardState { AuthorizationDate = DateTime.Today, StatusChangeDate = DateTime.Today, StatusChangeReason = "1", RevocationReason = "" });
             CardState state = _reader.ReadCardState();

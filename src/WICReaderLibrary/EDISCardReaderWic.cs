@@ -567,6 +567,8 @@ namespace EDISCardReaders
                         continue;
                     if (dateRanges[i + 1].startDt == startDateDefault)
                         continue;
+                    if (dateRanges[i].startDt == dateRanges[i + 1].startDt && dateRanges[i].endDt == dateRanges[i + 1].endDt)
+                        continue;   // one period split into blocks of 40 items
                     if (dateRanges[i].startDt <= dateRanges[i + 1].endDt && dateRanges[i].endDt >= dateRanges[i + 1].startDt)
                     {
                         throw new FoodStructureException("The First Date to Use and Last Date to Use of two benefit periods overlap.",1);
@@ -599,7 +601,7 @@ namespace EDISCardReaders
 
                     while (ix + 1 < sortedDates.Count())
                     {
-                        if (sortedDates[ix].CompareTo(sortedDates[ix+1]) >= 0)
+                        if (sortedDates[ix].CompareTo(sortedDates[ix+1]) > 0)
                         {
                             throw new FoodStructureException("The benefits are not properly ordered on the card.",1);
                         }

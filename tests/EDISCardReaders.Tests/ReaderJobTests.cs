@@ -185,12 +185,12 @@ namespace EDISCardReaders.Tests
             Assert.True(reader.SetCardState(new CardState
             {
                 AuthorizationDate = authorized, HotListLockDate = authorized.AddDays(1), StatusChangeDate = authorized.AddDays(2),
-                StatusChangeReason = "9", RevocationReason = "02"
+                StatusChangeReason = "1C", RevocationReason = "02"
             }));
             CardState state = reader.ReadCardState();
 
             Assert.Equal(new[] { authorized, authorized.AddDays(1), authorized.AddDays(2) }, new[] { state.AuthorizationDate, state.HotListLockDate, state.StatusChangeDate });
-            Assert.Equal(("9", "02", "6103930000001234"), (state.StatusChangeReason, state.RevocationReason, state.PAN));
+            Assert.Equal(("1C", "02", "6103930000001234"), (state.StatusChangeReason, state.RevocationReason, state.PAN));
         }
 
         [Fact]
@@ -213,6 +213,7 @@ namespace EDISCardReaders.Tests
 
             Assert.Equal("", Error(reader.AssignNewPIN, "1234\n1234\n"));
             Assert.Equal("", Error(reader.CheckPIN, "1234\n"));
+            Assert.Equal("PIN entries did not match.", Error(reader.AssignNewPIN, "4321\n4322\n"));
             Assert.Equal("", Error(reader.ChangePIN, "1234\n5678\n5678\n"));
             Assert.Equal("", Error(reader.CheckPIN, "5678\n"));
             Assert.Equal("Invalid PIN entered.", Error(reader.CheckPIN, "1234\n"));

@@ -311,7 +311,7 @@ namespace EDISCardReaders
 					_foodPackageAccessFile.AuthorizationDate = cstate.AuthorizationDate;
 					_foodPackageAccessFile.HotCardDate = cstate.HotListLockDate;
 					_foodPackageAccessFile.GrocerStatusDate = cstate.StatusChangeDate;
-					_foodPackageAccessFile.GrocerStatusReason = Convert.ToUInt16(cstate.StatusChangeReason);
+					_foodPackageAccessFile.GrocerStatusReason = Convert.ToUInt16(cstate.StatusChangeReason, 16);
 					_foodPackageAccessFile.HotCardReason = cstate.RevocationReason;
 
 					_foodPackageAccessFile.Update();
@@ -1118,6 +1118,10 @@ namespace EDISCardReaders
 
 			List<DateTime> startDates = new List<DateTime>();
 			List<BenefitsData> existingBenefits = ReadBenefits();
+			if (existingBenefits == null)
+			{
+				throw LastException ?? new Exception(LastErrorMessage);
+			}
 
 			foreach (BenefitsData bEx in existingBenefits)
 			{
@@ -1257,10 +1261,10 @@ namespace EDISCardReaders
 		private string GetText(int id, int maxLines = 2, CyberMessage.Justification just = CyberMessage.Justification.jLeft)
 		{
 			string msg = string.Empty;
-			if ((_cardMessages != null) && _cardMessages.Exists(cm => cm.ID == id))
+			if ((_cyberMessages != null) && _cyberMessages.Exists(cm => cm.ID == id))
 			{
-				CardMessage cardMsg = _cardMessages.Find(cm => cm.ID == id);
-				msg = (language == 0 ? cardMsg.EnglishMsg : cardMsg.SpanishMsg);
+				CyberMessage cyberMsg = _cyberMessages.Find(cm => cm.ID == id);
+				msg = cyberMsg.GetDisplayText(language, maxLines, just);
 			}
 			return msg;
 		}
@@ -1382,10 +1386,10 @@ namespace EDISCardReaders
 							switch (just)
 							{
 								case Justification.jRight:
-									ls = new string(' ', MAX_WIDTH - ls.Length) + lineString;
+									ls = new string(' ', MAX_WIDTH - ls.Length) + ls;
 									break;
 								case Justification.jCenter:
-									ls = new string(' ', (MAX_WIDTH - ls.Length) / 2) + lineString;
+									ls = new string(' ', (MAX_WIDTH - ls.Length) / 2) + ls;
 									break;
 							}
 						}
@@ -1894,6 +1898,7 @@ namespace EDISCardReaders
 						{
 							if (result == KeypadEntryResult.kerEntered)
 							{
+								SetError("PIN entries did not match.");
 								DisplayInvalidPIN(checkOnly);
 							}
 							else

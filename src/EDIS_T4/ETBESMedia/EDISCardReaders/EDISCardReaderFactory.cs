@@ -25,7 +25,7 @@ namespace EDISCardReaders
 
             XDocument readers = XDocument.Load(EDISCardReader_Factory.CARD_READER_FILE);
             var items = (from c in readers.Descendants(EDISCardReader_Factory.XMLDOC_DESCENDANT)
-                         select new { name = c.Attribute(EDISCardReader_Factory.ATTRIB_NAME).Value, priority = c.Attribute(EDISCardReader_Factory.ATTRIB_PRIORITY).Value }).ToList();
+                         select new { name = c.Attribute(EDISCardReader_Factory.ATTRIB_NAME).Value, priority = (int)c.Attribute(EDISCardReader_Factory.ATTRIB_PRIORITY) }).ToList();
             foreach (var i in items.OrderBy(a => a.priority).Select(a => a.name))
             {
                 try
