@@ -30,7 +30,6 @@ namespace EDISCardReaders
 		private FoodPackages _foodPackageFile;
 		private FoodPackageAccess _foodPackageAccessFile;
 		private ClientCertifications _clientCertificationsFile;
-		private List<CardMessage> _cardMessages = new List<CardMessage>();
 		private List<CyberMessage> _cyberMessages = new List<CyberMessage>();
 		private List<BenefitsData> _lastReadBenefits;
 		private Demographics _lastReadDemographics;
@@ -330,7 +329,6 @@ namespace EDISCardReaders
 
 		public string SetMessages(List<CardMessage> msgs)
 		{
-			_cardMessages = msgs;
 			_cyberMessages.Clear();
 
 			foreach (var msg in msgs)
