@@ -177,7 +177,7 @@ namespace EDISCardReaders
 
 					foreach (FoodPackagesRecord foodPack in _foodPackageFile.OrderBy(fp => fp.RecordNumber).ToList())
 					{
-						if (foodPack.RecordNumber <= 4) // constant number of food package periods 
+						if (foodPack.RecordNumber <= EDISCardReader_CyberJack.MAX_FOOD_RECS)
 						{
 							BenefitsData benefit = new BenefitsData();
 
@@ -865,8 +865,8 @@ namespace EDISCardReaders
 						present = _terminal.CardIsPresent();
 						if (!present)
 						{
-							this.ShowText(4);
-							present = _terminal.WaitForCardPresent(60000, this.GetText(4));
+							this.ShowText(WIC_Constants.WIC_INSERT_CARD);
+							present = _terminal.WaitForCardPresent(EDISCardReader_CyberJack.TIMEOUT_MS, this.GetText(WIC_Constants.WIC_INSERT_CARD));
 						}
 						if (present)
 						{
@@ -874,7 +874,7 @@ namespace EDISCardReaders
 						}
 						else
 						{
-							ShowText(31, 2, CyberMessage.Justification.jCenter);
+							ShowText(WIC_Constants.WIC_TIMEOUT, 2, CyberMessage.Justification.jCenter);
 						}
 					}
 					catch
@@ -957,7 +957,7 @@ namespace EDISCardReaders
 		{
 			Disconnect();
 
-			this.ShowText(4);
+			this.ShowText(WIC_Constants.WIC_INSERT_CARD);
 		}
 
 		/// <summary>
@@ -1285,7 +1285,7 @@ namespace EDISCardReaders
 
 		private void ClearDisplay()
 		{
-			ShowText(1, 2, CyberMessage.Justification.jCenter);
+			ShowText(WIC_Constants.WIC_WELCOME, 2, CyberMessage.Justification.jCenter);
 		}
 
 		private void ResetDisplay()
@@ -1304,22 +1304,22 @@ namespace EDISCardReaders
 
 		private void ShowReading()
 		{
-			ShowText(21);
+			ShowText(WIC_Constants.WIC_READING_CARD);
 		}
 
 		private void ShowRead()
 		{
-			ShowText(23);
+			ShowText(WIC_Constants.WIC_DATA_READ);
 		}
 
 		private void ShowWriting()
 		{
-			ShowText(24);
+			ShowText(WIC_Constants.WIC_WRITING_DATA);
 		}
 
 		private void ShowWritten()
 		{
-			ShowText(25);
+			ShowText(WIC_Constants.WIC_DATA_WRITTEN);
 		}
 
 		private class CyberMessage
@@ -1573,10 +1573,10 @@ namespace EDISCardReaders
 
 			public static IEnumerable<SAMAuthentication> AuthenticationsToTry(CTApi_CardTerminal term, string binNumber, string state, byte[] versionNumbers)
 			{
-				var test = from keys in MPSCAuthentication._allKeys
+				var authentications = from keys in MPSCAuthentication._allKeys
 						   where (string.IsNullOrEmpty(keys.State) || (keys.State == state))
 						   select CreateNewAuthentication(term, keys, binNumber, (MPSCAuthentication._stateSlots.ContainsKey(state) ? MPSCAuthentication._stateSlots[state] : (byte)9), versionNumbers);
-				foreach (SAMAuthentication auth in test)
+				foreach (SAMAuthentication auth in authentications)
 				{
 					if (auth != null)
 					{
@@ -1706,12 +1706,12 @@ namespace EDISCardReaders
 				}
 				prompt = prompt + ":";
 
-				bool success2 = true;
+				bool readingKeys = true;
 				int kstart = 0;
-				while(success2)
+				while(readingKeys)
 				{
 					kstart = Environment.TickCount;
-					TerminalHelper.KeyPad key = _termHelper.GetKey(_terminal, prompt + new string(typedText.ToArray()), (uint)60000);
+					TerminalHelper.KeyPad key = _termHelper.GetKey(_terminal, prompt + new string(typedText.ToArray()), EDISCardReader_CyberJack.TIMEOUT_MS);
 					switch (key)
 					{
 						case TerminalHelper.KeyPad.PCSC_KEYPAD_ENTER:
@@ -1719,13 +1719,13 @@ namespace EDISCardReaders
 							{
 								success = KeypadEntryResult.kerEntered;
 								enteredText = bytes.ToArray();
-								success2 = false;
+								readingKeys = false;
 							}
 							break;
 						case TerminalHelper.KeyPad.PCSC_KEYPAD_CANCEL:
 							success = KeypadEntryResult.kerCancelled;
 							enteredText = new byte[0];
-							success2 = false;
+							readingKeys = false;
 							break;
 						case TerminalHelper.KeyPad.PCSC_KEYPAD_CLEAR:
 							bytes.Clear();
@@ -1742,7 +1742,7 @@ namespace EDISCardReaders
 					}
 				}
 				int kdur = (Environment.TickCount - kstart) + 1000;
-				if ((success == KeypadEntryResult.kerCancelled) && (kdur > 60000))
+				if ((success == KeypadEntryResult.kerCancelled) && (kdur > EDISCardReader_CyberJack.TIMEOUT_MS))
 				{
 					success = KeypadEntryResult.kerTimeout;
 				}
@@ -1795,7 +1795,7 @@ namespace EDISCardReaders
 		{
 			bool success = false;
 
-			string verifyPrompt = GetText(17, 1);
+			string verifyPrompt = GetText(WIC_Constants.WIC_RE_ENTER_PIN, 1);
 
 			pin = new byte[0];
 
@@ -1830,7 +1830,7 @@ namespace EDISCardReaders
 			{
 				try
 				{
-					string enterPrompt = (checkOnly ? GetText(5, 1) : GetText(16, 1));
+					string enterPrompt = (checkOnly ? GetText(WIC_Constants.WIC_ENTER_PIN, 1) : GetText(WIC_Constants.WIC_ASSIGN_PIN, 1));
 					int i = 1;
 					bool locked = false;
 					bool invalid = false;
@@ -1926,11 +1926,11 @@ namespace EDISCardReaders
 
 					if (locked)
 					{
-						ShowText(30);
+						ShowText(WIC_Constants.WIC_PIN_BLOCKED);
 					}
 					else if (invalid)
 					{
-						ShowText(26);
+						ShowText(WIC_Constants.WIC_INVALID_PIN);
 					}
 					else if (cancelled || noReady)
 					{
@@ -1938,15 +1938,15 @@ namespace EDISCardReaders
 					}
 					else if (failure)
 					{
-						ShowText(31);
+						ShowText(WIC_Constants.WIC_TIMEOUT);
 					}
 					else if (!success)
 					{
-						ShowText(18);
+						ShowText(WIC_Constants.WIC_PIN_NOT_MATCH);
 					}
 					else
 					{
-						ShowText(20);
+						ShowText(WIC_Constants.WIC_PIN_ASSIGNED);
 					}
 
 					if (success)
@@ -1967,11 +1967,11 @@ namespace EDISCardReaders
 		{
 			if (checkOnly)
 			{
-				ShowText(26);
+				ShowText(WIC_Constants.WIC_INVALID_PIN);
 			}
 			else
 			{
-				ShowText(18);
+				ShowText(WIC_Constants.WIC_PIN_NOT_MATCH);
 			}
 			System.Threading.Thread.Sleep(2000);
 		}
