@@ -10,16 +10,16 @@ namespace EDISCardReaders
         {
             get
             {
-                SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                         "It may be necessary to restart the application.", "");
+                SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                         WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
 
                 return false;
             }
 
             set
             {
-                SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                         "It may be necessary to restart the application.", "");
+                SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                         WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             }
         }
 
@@ -71,8 +71,8 @@ namespace EDISCardReaders
         {
             get
             {
-                SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                         "It may be necessary to restart the application.", "");
+                SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                         WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
 
                 return false;
             }
@@ -80,44 +80,44 @@ namespace EDISCardReaders
 
         public void AssignNewPIN(Int32 pinAttempts)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public void ChangePIN(Int32 pinAttempts)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public void CheckPIN(Int32 pinAttempts)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public void ClearAllData()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public void ClearBenefits()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public void Close()
         {
-           SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public string Initialize(Boolean bEngLang, string binNumber = "", string panType = "", string stateAbbrev = "", string ebtMode = "")
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return LastErrorMessage;
         }
 
@@ -129,95 +129,95 @@ namespace EDISCardReaders
 
         public void Message(string msg) 
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public string PrintReceipt()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return string.Empty;
         }
 
         public AdminData ReadAdminData()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return null;
         }
 
         public List<BenefitsData> ReadBenefits()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return null;
         }
 
         public CardState ReadCardState()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return null;
         }
 
         public Demographics ReadDemographics()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return null;
         }
 
         public List<MagneticStripe> ReadMagneticStripe()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return null;
         }
 
         public void Release()
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public void SetBenefits(List<BenefitsData> benes)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public Boolean SetCardState(CardState cstate)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return false;
         }
 
         public bool SetCatSubCat(List<EDISDataDefinitions.CatSubcat> catSubcats)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return false;
         }
 
         public void SetLanguage(Int32 langCode)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
         }
 
         public string SetMessages(List<CardMessage> dt)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                     "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return string.Empty;
         }
 
         public Boolean WriteDemographics(Demographics demo)
         {
-            SetError(" The card reader could not be initialized. Please check your USB connection and make sure the card reader's power is on. " +
-                      "It may be necessary to restart the application.", "");
+            SetError(WIC_Constants.INITIALIZATION_FAILURE + WIC_Constants.TIMEOUT_ERROR_MSG +
+                     WIC_Constants.TIMEOUT_ERROR_MSG_UNPLUGGED, "");
             return false;
         }
     }
