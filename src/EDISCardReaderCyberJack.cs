@@ -181,17 +181,17 @@ namespace EDISCardReaders
 						{
 							BenefitsData benefit = new BenefitsData();
 
-							benefit.IssueDate = foodPack.IssuingDate.ToString("MM/dd/yyyy");
-							benefit.IssueTime = foodPack.IssuingTime.ToString("hhmm");
+							benefit.IssueDate = foodPack.IssuingDate.ToString(EDISCardReader_CyberJack.FORMAT_BENEFIT_DATE);
+							benefit.IssueTime = foodPack.IssuingTime.ToString(EDISCardReader_CyberJack.FORMAT_BENEFIT_TIME);
 							benefit.IssuingSiteID = foodPack.IssuingSiteID.ToString().PadLeft(5, '0');
-							benefit.StartDate = foodPack.FirstRedeemDate.ToString("MM/dd/yyyy");
-							benefit.EndDate = foodPack.EndRedeemDate.ToString("MM/dd/yyyy");
+							benefit.StartDate = foodPack.FirstRedeemDate.ToString(EDISCardReader_CyberJack.FORMAT_BENEFIT_DATE);
+							benefit.EndDate = foodPack.EndRedeemDate.ToString(EDISCardReader_CyberJack.FORMAT_BENEFIT_DATE);
 							benefit.AvailableUnits.Clear();
 							benefit.ItemCode.Clear();
 
 							foreach (FoodPackageBenefit fpBen in foodPack.Benefits.OrderBy(be => be.Index).ToList())
 							{
-								if (fpBen.Code != "00000")
+								if (fpBen.Code != EDISCardReader_CyberJack.DEFAULT_CODE)
 								{
 									benefit.AvailableUnits.Add(ConvertBenefitQuantityToString(fpBen.Units));
 									benefit.ItemCode.Add(fpBen.Code);
@@ -749,7 +749,7 @@ namespace EDISCardReaders
 					}
 					else
 					{
-						SetError("Could not start card monitor.");
+						SetError(EDISCardReader_CyberJack.CR_TERMINAL_NO_START);
 						_terminal = null;
 					}
 				}
@@ -837,7 +837,7 @@ namespace EDISCardReaders
 						if (!authFound)
 						{
 							Disconnect();
-							SetError("A valid card reader authentication was not found.");
+							SetError(EDISCardReader_CyberJack.CR_TERMINAL_NO_VAILD);
 						}
 					}
 					catch (Exception ex)
@@ -849,7 +849,7 @@ namespace EDISCardReaders
 			}
 			else
 			{
-				SetError("Cannot connect to terminal. Please verify that card reader is connected to the computer.");
+				SetError(EDISCardReader_CyberJack.CR_TERMINAL_NO_CONNECT);
 			}
 		}
 
@@ -919,14 +919,14 @@ namespace EDISCardReaders
 
 				if (!ready)
 				{
-					SetError("No card was found in card reader after 60 seconds.");
+					SetError(EDISCardReader_CyberJack.CR_SESSION_NO_CARD);
 				}
 				else
 				{
 					ready = IsReaderConnected;
 					if (!ready)
 					{
-						SetError("Card reader session is not connected.");
+						SetError(EDISCardReader_CyberJack.CR_SESSION_NO_CONNECT);
 					}
 					else
 					{
@@ -987,7 +987,7 @@ namespace EDISCardReaders
 			taskToWait.Start();
 			if (!taskToWait.Wait(60000))
 			{
-				SetError("The card reader is unresponsive and may no longer function.  Please make sure card reader is functioning properly before attempting further card access.");
+				SetError(EDISCardReader_CyberJack.CR_NO_RESPONSE);
 				try
 				{
 					Disconnect();
@@ -1083,13 +1083,13 @@ namespace EDISCardReaders
 			uint badNum;
 			if (string.IsNullOrEmpty(_binNumber) || (_binNumber.Length != 6) || !uint.TryParse(_binNumber, out badNum))
 			{
-				_binNumber = "610393";
+				_binNumber = EDISCardReader_CyberJack.DEFAULT_BIN;
 			}
 
 			_stateAbbrev = stateAbbrev.ToUpper();
 			if (string.IsNullOrEmpty(_stateAbbrev))
 			{
-				_stateAbbrev = "UT";
+				_stateAbbrev = EDISCardReader_CyberJack.DEFAULT_STATE;
 			}
 
 			_versions = GetVersions(ebtMode);
@@ -1099,11 +1099,11 @@ namespace EDISCardReaders
 		{
 			switch (ebtMode.ToUpper())
 			{
-				case "TEST":
+				case EDISCardReader_CyberJack.EBTMODE_TEST:
 					return new byte[1] { 0 };
-				case "PROD":
+				case EDISCardReader_CyberJack.EBTMODE_PROD:
 					return new byte[] { 1 };
-				case "TRAIN":
+				case EDISCardReader_CyberJack.EBTMODE_TRAIN:
 					return new byte[] { 0, 1 };
 				default:
 					return new byte[1] { 0 };
@@ -1480,14 +1480,14 @@ namespace EDISCardReaders
 			{
 				if (foodRec.FirstRedeemDate > foodRec.EndRedeemDate)
 				{
-					throw new FoodStructureException(string.Format("First date to use and last date to use are not valid for benefit period starting on {0:MM/dd/yyyy}.", foodRec.FirstRedeemDate), 1);
+					throw new FoodStructureException(string.Format(EDISCardReader_CyberJack.FOODSTRUCT_BAD_START_END_DATE, foodRec.FirstRedeemDate), 1);
 				}
 
 				if (_foodPackageFile.Any(fp => (fp.RecordNumber != foodRec.RecordNumber)
 					&& (fp.FirstRedeemDate != defaultDate)
 					&& (foodRec.FirstRedeemDate <= fp.EndRedeemDate) && (fp.FirstRedeemDate <= foodRec.EndRedeemDate)))
 				{
-					throw new FoodStructureException("The First Date to Use and Last Date to Use of two benefit periods overlap.", 1);
+					throw new FoodStructureException(EDISCardReader_CyberJack.FOODSTRUCT_OVERLAP_DATE, 1);
 				}
 
 				if (!startDates.Exists(sd => sd == foodRec.FirstRedeemDate.Date))
@@ -1495,10 +1495,10 @@ namespace EDISCardReaders
 					startDates.Add(foodRec.FirstRedeemDate.Date);
 				}
 
-				FoodPackageBenefit lastValid = foodRec.Benefits.Where(fb => fb.Code != "00000").OrderBy(fb => fb.Index).LastOrDefault();
-				if ((lastValid != null) && foodRec.Benefits.Any(fb => (fb.Code == "00000") && (fb.Index < lastValid.Index)))
+				FoodPackageBenefit lastValid = foodRec.Benefits.Where(fb => fb.Code != EDISCardReader_CyberJack.DEFAULT_CODE).OrderBy(fb => fb.Index).LastOrDefault();
+				if ((lastValid != null) && foodRec.Benefits.Any(fb => (fb.Code == EDISCardReader_CyberJack.DEFAULT_CODE) && (fb.Index < lastValid.Index)))
 				{
-					throw new FoodStructureException(string.Format("There is a structural error in benefits for period starting on {0:MM/dd/yyyy}.", foodRec.FirstRedeemDate), 2);
+					throw new FoodStructureException(string.Format(EDISCardReader_CyberJack.FOODSTRUCT_BENEFITS_ORDER, foodRec.FirstRedeemDate), 2);
 				}
 			}
 
@@ -1514,7 +1514,7 @@ namespace EDISCardReaders
 				{
 					if (emptyFound)
 					{
-						throw new FoodStructureException("The benefits are not properly ordered on the card.", 1);
+						throw new FoodStructureException(EDISCardReader_CyberJack.FOODSTRUCT_PERIOD_ORDER, 1);
 					}
 					if (previousDate == DateTime.MinValue)
 					{
@@ -1524,7 +1524,7 @@ namespace EDISCardReaders
 					{
 						if (previousDate.Date >= startDate.Date)
 						{
-							throw new FoodStructureException("The benefits are not properly ordered on the card.", 1);
+							throw new FoodStructureException(EDISCardReader_CyberJack.FOODSTRUCT_PERIOD_ORDER, 1);
 						}
 						previousDate = startDate;
 					}
@@ -1610,9 +1610,9 @@ namespace EDISCardReaders
 			{
 				try
 				{
-					XDocument slotsXml = XDocument.Load("CyberjackSlots.xml");
+					XDocument slotsXml = XDocument.Load(EDISCardReader_CyberJack.FILE_SLOTS);
 
-					_stateSlots = slotsXml.Root.Elements("CyberjackSlot").ToDictionary(cs => (string)cs.Attribute("state"), cs => Convert.ToByte((int)cs.Attribute("slot")));
+					_stateSlots = slotsXml.Root.Elements(EDISCardReader_CyberJack.SLOTS_SLOT).ToDictionary(cs => (string)cs.Attribute(EDISCardReader_CyberJack.SLOTS_SLOT_STATE), cs => Convert.ToByte((int)cs.Attribute(EDISCardReader_CyberJack.SLOTS_SLOT_SLOT)));
 				}
 				catch
 				{
@@ -1635,10 +1635,10 @@ namespace EDISCardReaders
 			{
 				try
 				{
-					XDocument keysXml = XDocument.Load("CyberjackKeys.xml");
+					XDocument keysXml = XDocument.Load(EDISCardReader_CyberJack.FILE_KEYS);
 					
-					_allKeys = keysXml.Root.Elements("CyberjackKey")
-						.Select(cs => new SAMKeys((string)cs.Attribute("state"), (string)cs.Attribute("pin"), ((string)cs.Element("KEnc")).HexStringToByteArray(), ((string)cs.Element("KMac")).HexStringToByteArray())).ToList();
+					_allKeys = keysXml.Root.Elements(EDISCardReader_CyberJack.KEYS_KEY)
+						.Select(cs => new SAMKeys((string)cs.Attribute(EDISCardReader_CyberJack.KEYS_KEY_STATE), (string)cs.Attribute(EDISCardReader_CyberJack.KEYS_KEY_PIN), ((string)cs.Element(EDISCardReader_CyberJack.KEYS_KEY_KENC)).HexStringToByteArray(), ((string)cs.Element(EDISCardReader_CyberJack.KEYS_KEY_KMAC)).HexStringToByteArray())).ToList();
 				}
 				catch
 				{
@@ -1868,13 +1868,13 @@ namespace EDISCardReaders
 							{
 								if (pinVerifyEx.VerifyResult == VerifySecretCodeResult.Blocked)
 								{
-									SetError("PIN is locked.");
+									SetError(EDISCardReader_CyberJack.VSC_RESULT_LOCKED);
 									locked = true;
 									break;
 								}
 								else if (pinVerifyEx.VerifyResult == VerifySecretCodeResult.InvalidSecretCode)
 								{
-									SetError("Invalid PIN entered.");
+									SetError(EDISCardReader_CyberJack.VSC_RESULT_INVALID);
 									if (i + 1 <= pinAttempts)
 									{
 										DisplayInvalidPIN(checkOnly);
@@ -1904,15 +1904,15 @@ namespace EDISCardReaders
 								switch (result)
 								{
 									case KeypadEntryResult.kerCancelled:
-										SetError("PIN operation was cancelled.");
+										SetError(EDISCardReader_CyberJack.KER_CANCELLED);
 										cancelled = true;
 										break;
 									case KeypadEntryResult.kerTimeout:
-										SetError("PIN operation timed-out.");
+										SetError(EDISCardReader_CyberJack.KER_TIMEOUT);
 										failure = true;
 										break;
 									case KeypadEntryResult.kerNotReady:
-										SetError("Keypad was not ready.");
+										SetError(EDISCardReader_CyberJack.KER_NOT_READY);
 										noReady = true;
 										break;
 								}
